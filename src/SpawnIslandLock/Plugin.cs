@@ -34,7 +34,7 @@ namespace SpawnIslandLock
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Serves as both the BepInEx GUID and the Harmony ID, so UnpatchSelf and the targeted
+        /// Serves as both the BepInEx GUID and the Harmony ID, so UnpatchAll(Id) and the targeted
         /// Unpatch calls in Start remove only this plugin's patches.
         /// </summary>
         private const string Id = "renritix.spawnislandlock";
@@ -541,7 +541,7 @@ namespace SpawnIslandLock
             }
             if (harmony != null)
             {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(Id);
             }
             if (biomeRules != null)
             {
