@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Net.Http;
-using System.Reflection;
 using System.Text;
 using BraleRex;
 using Xunit;
@@ -10,21 +8,10 @@ using Xunit;
 namespace SpawnIslandLock.Tests
 {
     /// <summary>
-    /// Helpers for the area tests: a host whose area service holds only its own plug-in's seed, the
-    /// world's .areas file and requests to the editor.
+    /// Helpers for the area tests: the world's .areas file and requests to the editor.
     /// </summary>
     internal static class Areas
     {
-        /// <summary>
-        /// The seeds of plug-ins destroyed by earlier tests stay in the static list and would seed
-        /// their boundary into the new world, so they are dropped before the start.
-        /// </summary>
-        internal static TestHost Start(string config = null)
-        {
-            ((IList)typeof(AreaService).GetField("seeds", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            return new TestHost(config);
-        }
-
         internal static string File(TestHost host)
         {
             string folder = Path.Combine(host.ConfigFolder, "BraleRex");
@@ -62,7 +49,7 @@ namespace SpawnIslandLock.Tests
         [Fact]
         public void EditorServesThePageAndAreasSavesOrRefusesThemAndEditsTheRules()
         {
-            using (var host = Areas.Start())
+            using (var host = new TestHost())
             {
                 host.Run(1f);
                 string page = Areas.Text(Areas.Get(host, ""));
@@ -95,7 +82,7 @@ namespace SpawnIslandLock.Tests
         [Fact]
         public void FirstLimitLayerIsLoadedAndALaterOneFromTheEditorSwitchesTheBoundaryOn()
         {
-            using (var host = Areas.Start())
+            using (var host = new TestHost())
             {
                 host.Run(0.5f);
                 File.WriteAllText(Areas.File(host), "bralerex 1\narea limit Spawn island\nr -3 1\nend\n");

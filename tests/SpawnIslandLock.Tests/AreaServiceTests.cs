@@ -12,7 +12,7 @@ namespace SpawnIslandLock.Tests
         [Fact]
         public void ChangedFilesAreLoadedBrokenOnesKeepTheMapAndTheLostLimitLayerIsRestored()
         {
-            using (var host = Areas.Start())
+            using (var host = new TestHost())
             {
                 host.Run(0.5f);
                 string file = Areas.File(host);
@@ -37,7 +37,7 @@ namespace SpawnIslandLock.Tests
         [Fact]
         public void OldAreaFileSeedsAnEmptyLimitLayerAndAMalformedOneLeavesItEmpty()
         {
-            using (var host = Areas.Start())
+            using (var host = new TestHost())
             {
                 File.WriteAllText(Path.Combine(host.ConfigFolder, "SpawnIslandLock.area.txt"), "12\n-20\n0,0\n1,0\n");
                 host.Run(1f);
@@ -45,7 +45,7 @@ namespace SpawnIslandLock.Tests
                 Assert.Contains("Limit area loaded. Cells: 2.", host.Log);
                 Assert.Equal("bralerex 1\narea limit Spawn island\nr -3 1-2\nend\n", File.ReadAllText(Areas.File(host)));
             }
-            using (var host = Areas.Start())
+            using (var host = new TestHost())
             {
                 File.WriteAllText(Path.Combine(host.ConfigFolder, "SpawnIslandLock.area.txt"), "12\n-20\n0;0\n");
                 host.Run(1f);

@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Reflection;
 using System.IO;
 using System.Net.Http;
 using UnityEngine;
@@ -19,7 +21,11 @@ namespace SpawnIslandLock.Tests
         internal readonly string Folder = Path.Combine(Path.GetTempPath(), "sil-" + Guid.NewGuid().ToString("N"));
         internal readonly DedicatedServer Server;
         internal readonly ZNet Net;
-        internal float Now = 1f;
+        /// <summary>
+        /// The clock goes on across tests, as in one long-running process.
+        /// </summary>
+        private static float clock = 1f;
+        internal float Now { get { return clock; } set { clock = value; } }
         private readonly StringWriter log = new StringWriter();
         private readonly TextWriter console = Console.Out;
 
@@ -29,6 +35,9 @@ namespace SpawnIslandLock.Tests
             Directory.CreateDirectory(ConfigFolder);
             if (config != null) File.WriteAllText(ConfigFile, config);
             Console.SetOut(TextWriter.Synchronized(log));
+            // The seeds of plug-ins destroyed by earlier tests stay in the area service's static
+            // list and would seed their boundary into the new world, so they are dropped.
+            ((IList)typeof(BraleRex.AreaService).GetField("seeds", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             SystemInfo.graphicsDeviceType = GraphicsDeviceType.Null;
             Server = DedicatedServer.Start(Folder, world, portalNetwork);
             Net = ZNet.instance;
