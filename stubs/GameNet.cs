@@ -102,12 +102,15 @@ public sealed class ZPackage
 
 /// <summary>
 /// One end of a connection. Invoke runs the handler registered under the name on the linked end,
-/// with that end as the sender; a name with no handler there is dropped.
+/// with that end as the sender; a name with no handler there is dropped. An end that a session
+/// took as a peer's connection runs its handlers with ZNet.instance on that session, as the
+/// process at that end would.
 /// </summary>
 public sealed class ZRpc
 {
     private readonly Dictionary<string, Action<ZRpc, ZPackage>> handlers = new Dictionary<string, Action<ZRpc, ZPackage>>();
     private ZRpc other;
+    internal ZNet session;
 
     public static void Link(ZRpc a, ZRpc b) { a.other = b; b.other = a; }
 
@@ -119,7 +122,11 @@ public sealed class ZRpc
     {
         if (other == null) return;
         ZPackage package = ZPackage.Pack(parameters);
-        if (other.handlers.TryGetValue(method, out var handler)) handler(other, package);
+        if (!other.handlers.TryGetValue(method, out var handler)) return;
+        ZNet caller = ZNet.instance;
+        if (other.session) ZNet.instance = other.session;
+        try { handler(other, package); }
+        finally { ZNet.instance = caller; }
     }
 }
 
@@ -224,6 +231,7 @@ public class ZNet : MonoBehaviour
     public void OnNewConnection(ZNetPeer peer)
     {
         m_peers.Add(peer);
+        peer.m_rpc.session = this;
         if (m_isServer) SendPeerInfo(peer.m_rpc);
         else peer.m_rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
     }
