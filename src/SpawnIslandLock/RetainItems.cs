@@ -164,7 +164,7 @@ namespace SpawnIslandLock
 
         /// <summary>
         /// Clears the request state, so the next ReadyToSendBack starts a new request under a new
-        /// token. Supported and Joined are kept.
+        /// token. Supported and Joined are kept, and so is the token of an open return.
         /// </summary>
         internal void Reset(ZNetPeer peer)
         {
@@ -172,7 +172,7 @@ namespace SpawnIslandLock
             if (peer.m_rpc != null && peers.TryGetValue(peer.m_rpc, out info))
             {
                 info.Done = false;
-                info.Token = 0;
+                if (info.RequestedAt > 0f) info.Token = 0;
                 info.RequestedAt = 0f;
             }
         }
