@@ -134,6 +134,11 @@ public sealed class ZRoutedRpc
     private static ZRoutedRpc server;
     private readonly Dictionary<string, Action<long, ZPackage>> handlers = new Dictionary<string, Action<long, ZPackage>>();
     public readonly long m_id;
+    /// <summary>
+    /// Set by a host that runs a client in the same process: calls to this instance then wait here
+    /// until the host runs them in the client's frame, where the game handles them.
+    /// </summary>
+    public List<Action> m_held;
 
     public ZRoutedRpc(long id, bool isServer)
     {
@@ -157,7 +162,9 @@ public sealed class ZRoutedRpc
     private void Route(ZRoutedRpc target, string methodName, object[] parameters)
     {
         ZPackage package = ZPackage.Pack(parameters);
-        if (target != null && target.handlers.TryGetValue(methodName, out var handler)) handler(m_id, package);
+        if (target == null || !target.handlers.TryGetValue(methodName, out var handler)) return;
+        if (target.m_held != null) target.m_held.Add(() => handler(m_id, package));
+        else handler(m_id, package);
     }
 }
 
