@@ -637,6 +637,7 @@ namespace BraleRex
         internal static void Stop()
         {
             EditorStop();
+            seeds.Clear();
         }
     }
 }
