@@ -637,7 +637,6 @@ namespace BraleRex
         internal static void Stop()
         {
             EditorStop();
-            seeds.Clear();
         }
     }
 }
