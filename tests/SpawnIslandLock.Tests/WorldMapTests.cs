@@ -15,7 +15,12 @@ namespace SpawnIslandLock.Tests
             {
                 host.Run(0.25f);
                 Assert.Equal(503, (int)host.Send(new HttpRequestMessage(HttpMethod.Get, host.EditorAddress + "map.png")).StatusCode);
-                for (int i = 0; i < 1200 && !host.Log.Contains("Native world map rendered by the server in "); i++) System.Threading.Thread.Sleep(100);
+                // A render is tried at most every 30 s of game time, and takes a while.
+                for (int i = 0; i < 1200 && !host.Log.Contains("Native world map rendered by the server in "); i++)
+                {
+                    host.Run(0.25f);
+                    System.Threading.Thread.Sleep(100);
+                }
                 host.Run(0.25f);
                 byte[] png = host.Send(new HttpRequestMessage(HttpMethod.Get, host.EditorAddress + "map.png")).Content.ReadAsByteArrayAsync().Result;
                 byte[] land = host.Send(new HttpRequestMessage(HttpMethod.Get, host.EditorAddress + "land.bin")).Content.ReadAsByteArrayAsync().Result;
