@@ -93,12 +93,10 @@ public class Projectile : MonoBehaviour
     public HitData.DamageTypes m_damage;
     public Skills.SkillType m_skill;
     public ProjectileType m_type;
-    public Vector3 m_vel;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        m_vel = velocity;
         if (hitData != null)
         {
             m_damage = hitData.m_damage;
