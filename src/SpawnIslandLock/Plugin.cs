@@ -155,7 +155,8 @@ namespace SpawnIslandLock
         private BraleRex.AreaMap limitMap;
         private bool areasOn;
         /// <summary>
-        /// The first accepted limit layer counts as a load. Any later one counts as an update from
+        /// Set once the world's areas were first loaded, with or without a limit layer. A limit
+        /// layer accepted in that load changes no setting; every later one counts as an update from
         /// the editor and also switches the boundary on for the running world.
         /// </summary>
         private bool limitSeen;
@@ -1185,6 +1186,7 @@ namespace SpawnIslandLock
             }
             if (!map.HasLayer("limit"))
             {
+                limitSeen = true;
                 return;
             }
             Vector3 spawnPosition;

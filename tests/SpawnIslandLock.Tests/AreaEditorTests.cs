@@ -80,11 +80,10 @@ namespace SpawnIslandLock.Tests
         }
 
         [Fact]
-        public void FirstLimitLayerIsLoadedAndALaterOneFromTheEditorSwitchesTheBoundaryOn()
+        public void LimitLayerLoadedAtStartChangesNoSettingAndEveryLaterOneFromTheEditorSwitchesTheBoundaryOn()
         {
             using (var host = new TestHost())
             {
-                host.Run(0.5f);
                 File.WriteAllText(Areas.File(host), "bralerex 1\narea limit Spawn island\nr -3 1\nend\n");
                 host.Run(2f);
                 Assert.Contains("Limit area loaded. Cells: 1.", host.Log);
@@ -95,6 +94,16 @@ namespace SpawnIslandLock.Tests
                 string cfg = File.ReadAllText(host.ConfigFile);
                 Assert.Contains("Name = Island", cfg);
                 Assert.Matches(@"\[Area\][^\[]*Enabled = True", cfg);
+            }
+            // A world without a limit layer: the first one saved from the editor is an update too.
+            using (var host = new TestHost())
+            {
+                host.Run(1f);
+                Assert.Equal("200 saved", Areas.Text(Areas.Post(host, "areas", SpawnIsland)));
+                host.Run(0.5f);
+                Assert.Contains("Limit area updated from the area editor. Cells: 3.", host.Log);
+                Assert.Contains("Area boundary active.", host.Log);
+                Assert.Contains("Name = Island", File.ReadAllText(host.ConfigFile));
             }
         }
     }
