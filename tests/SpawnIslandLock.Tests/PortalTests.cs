@@ -51,7 +51,7 @@ namespace SpawnIslandLock.Tests
                     new { Uid = 4L, X = 300f, Origin = inside, Seen = -180f }, new { Uid = 5L, X = 300f, Origin = outside, Seen = 1f } };
                 var teleports = travels.Select(t =>
                 {
-                    network._serverTravels[t.Uid] = new PortalNetwork.PortalNetworkPlugin.ServerTravel { Origin = t.Origin.m_uid, ParkingPosition = new Vector3(300f, 40f, 1f), LastSeen = t.Seen };
+                    network._serverTravels[t.Uid] = new PortalNetwork.PortalNetworkPlugin.ServerTravel { Origin = t.Origin.m_uid, ParkingPosition = new Vector3(300f, 40f, 1f), LastSeen = host.Now + t.Seen };
                     return BoundaryTests.Teleports(host, host.AddPlayer(t.Uid, new Vector3(t.X, 40f, 0f)));
                 }).ToList();
                 host.Run(2f);
