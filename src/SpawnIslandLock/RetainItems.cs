@@ -5,7 +5,8 @@
  * inventory, and Store appends it and acknowledges. Only after that acknowledgement does the
  * client remove the items. ReturnTick sends every stored line back, and Returned renames the file
  * once the client confirms. The client side is static and tied to the current server connection.
- * Forget drops state for closed connections.
+ * The server tracks every connection on first sight, whatever the rule, and the client repeats its
+ * hello every 5 seconds during its first minute. Forget drops state for closed connections.
  */
 using System;
 using System.Collections.Generic;
@@ -232,13 +233,13 @@ namespace SpawnIslandLock
         }
 
         /// <summary>
-        /// Runs for every ready, supported peer that has a file, at most once every 10 seconds
-        /// each. The package holds the line count followed by one byte array per line, with an
-        /// empty array for a blank line. This is the layout GiveBack reads.
+        /// Tracks every ready peer, so its hello handler is registered on first sight whatever the
+        /// rule. It sends for every ready, supported peer that has a file, at most once every 10
+        /// seconds each. The package holds the line count followed by one byte array per line, with
+        /// an empty array for a blank line. This is the layout GiveBack reads.
         /// </summary>
         internal void ReturnTick(ZNet net, float now)
         {
-            if (!Directory.Exists(folder)) return;
             foreach (var current in new List<ZNetPeer>(net.GetPeers()))
             {
                 if (!current.IsReady() || current.m_rpc == null) continue;
@@ -257,8 +258,9 @@ namespace SpawnIslandLock
                     else package.Write(new byte[0]);
                 }
                 // Each send gets a new token, so only the confirmation for the latest package
-                // renames the file. The new token also replaces any open request token.
+                // renames the file. The new token also replaces any open request, so Reset keeps it.
                 info.Token = nextToken++;
+                info.RequestedAt = 0f;
                 current.m_rpc.Invoke(ReturnRpc, info.Token, package);
             }
         }
@@ -332,14 +334,23 @@ namespace SpawnIslandLock
         /// new one.
         /// </summary>
         private static ZRpc server;
+        /// <summary>
+        /// On the client, when the current connection was picked up and the next time the hello
+        /// may be repeated. Hellos stop 60 seconds after joinedAt.
+        /// </summary>
+        private static float joinedAt;
+        private static float helloAt;
 
         internal static void ClientTick(ZNet net)
         {
             var link = net ? net.GetServerPeer() : null;
             var host = link != null ? link.m_rpc : null;
+            float now = Time.unscaledTime;
             if (host != server)
             {
                 server = host;
+                joinedAt = now;
+                helloAt = now + 5f;
                 pending.Clear();
                 toReturn.Clear();
                 if (host != null)
@@ -359,6 +370,13 @@ namespace SpawnIslandLock
                     // and returns be sent to it.
                     host.Invoke(HelloRpc);
                 }
+            }
+            else if (host != null && now >= helloAt && now - joinedAt < 60f)
+            {
+                // Repeats the hello every 5 seconds within a minute of connecting, so the server
+                // still gets one if an earlier hello arrived before its handler was registered.
+                helloAt = now + 5f;
+                host.Invoke(HelloRpc);
             }
 
             Player player = Player.m_localPlayer;

@@ -14,9 +14,9 @@ namespace SpawnIslandLock.Tests
         /// <summary>
         /// A host whose boundary, an old area file, is a square of 21 x 21 cells around the origin.
         /// </summary>
-        private static TestHost Host()
+        private static TestHost Host(string config = Rules)
         {
-            var host = new TestHost(Rules);
+            var host = new TestHost(config);
             var lines = new List<string> { "0", "0" };
             for (int x = -10; x <= 10; x++)
                 for (int z = -10; z <= 10; z++)
@@ -35,6 +35,17 @@ namespace SpawnIslandLock.Tests
             return inventory.GetAllItems().Select(i => i.m_shared.m_name).ToArray();
         }
 
+        /// <summary>
+        /// The character of client 2 at the origin, owned by it, as the server's peer knows it.
+        /// </summary>
+        private static ZDO Character(GameClient client)
+        {
+            ZDO character = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
+            character.SetOwner(2);
+            client.Peer(2).m_characterID = character.m_uid;
+            return character;
+        }
+
         [Fact]
         public void RetainNonTeleportableKeepsItemsOnTheServerBeforeSendingBackAndReturnsThem()
         {
@@ -44,10 +55,7 @@ namespace SpawnIslandLock.Tests
                 Inventory inventory = client.Local.GetInventory();
                 foreach (ItemDrop.ItemData item in new[] { Item("Wood", true), Item("CopperOre", false), Item("Tin", false), Item("Bronze", false, true) })
                     inventory.AddItem(item);
-                ZNetPeer peer = client.Peer(2);
-                ZDO character = ZDOMan.instance.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
-                character.SetOwner(2);
-                peer.m_characterID = character.m_uid;
+                ZDO character = Character(client);
                 var teleports = new List<float>();
                 client.Routed.Register<Vector3, Quaternion, bool>("RPC_TeleportPlayer", (sender, to, rotation, distant) => teleports.Add(host.Now));
                 TestHost.Player bare = host.AddPlayer(5, DedicatedServer.Spawn);
@@ -85,6 +93,48 @@ namespace SpawnIslandLock.Tests
                 Assert.Equal("Tin", ItemDrop.s_instances.Last().m_itemData.m_shared.m_name);
                 Assert.Equal("Your kept items were returned", client.Local.m_lastMessage);
                 Assert.NotNull(client.Peer(2));
+            }
+        }
+
+        [Fact]
+        public void ClientsWithThePluginStayWhenTheRuleIsSwitchedOnAfterTheyJoinedAndOthersAreDisconnected()
+        {
+            using (TestHost host = Host(TestHost.Enforced))
+            using (var client = new GameClient(host, 2))
+            {
+                Character(client);
+                TestHost.Player bare = host.AddPlayer(5, DedicatedServer.Spawn);
+                // The client's first frame, and its first hello, come before the server's.
+                client.ClientFrame();
+                client.Run(65f);
+                Assert.Null(BraleRex.Options.Write("limit", "item retain|retain|switch|1"));
+                client.Run(31f);
+                Assert.Null(client.Peer(5));
+                Assert.NotNull(client.Peer(2));
+                Assert.Equal(1, RuleTests.Count(host.Log, "Client disconnected: this version of Spawn Island Lock is required to keep items that cannot travel."));
+            }
+        }
+
+        [Fact]
+        public void ItemsKeptRightBeforeTheRuleIsSwitchedOffAreReturnedOnce()
+        {
+            using (TestHost host = Host())
+            using (var client = new GameClient(host, 2))
+            {
+                Inventory inventory = client.Local.GetInventory();
+                inventory.AddItem(Item("CopperOre", false));
+                ZDO character = Character(client);
+                client.Run(1f);
+                character.SetPosition(Outside);
+                client.Run(1f);
+                Assert.Empty(inventory.GetAllItems());
+
+                character.SetPosition(Vector3.zero);
+                RuleTests.Off("retain");
+                client.Run(12f);
+                Assert.Equal(new[] { "CopperOre" }, Names(inventory));
+                Assert.Single(Directory.GetFiles(Path.Combine(host.ConfigFolder, "BraleRex", "retained-items")));
+                Assert.Equal(1, RuleTests.Count(host.Log, "Kept items returned to Client 2."));
             }
         }
 

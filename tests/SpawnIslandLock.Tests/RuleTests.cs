@@ -274,12 +274,20 @@ namespace SpawnIslandLock.Tests
                 plugin.enabled = false;
                 host.Run(0.25f);
                 plugin.enabled = true;
-                server.enabled = false;
-                ZNet.instance = Net;
-                MonoBehaviour.RunFrame();
-                ZNet.instance = host.Net;
-                server.enabled = true;
+                ClientFrame();
             }
+        }
+
+        /// <summary>
+        /// One client frame alone, as the game runs them before the server has handled a new peer.
+        /// </summary>
+        internal void ClientFrame()
+        {
+            server.enabled = false;
+            ZNet.instance = Net;
+            MonoBehaviour.RunFrame();
+            ZNet.instance = host.Net;
+            server.enabled = true;
         }
 
         public void Dispose()
