@@ -240,11 +240,12 @@ namespace SpawnIslandLock
         /// </summary>
         internal void ReturnTick(ZNet net, float now)
         {
+            bool stored = Directory.Exists(folder);
             foreach (var current in new List<ZNetPeer>(net.GetPeers()))
             {
                 if (!current.IsReady() || current.m_rpc == null) continue;
                 Peer info = Track(current, now);
-                if (!info.Supported || now < info.ReturnAt) continue;
+                if (!stored || !info.Supported || now < info.ReturnAt) continue;
                 string file = FileFor(current);
                 if (!File.Exists(file)) continue;
                 // Sent again after a while until the client confirms.
