@@ -317,15 +317,15 @@ namespace BraleRex
             // the previous file or the new one, never half a file
             var temp = path + ".tmp";
             File.WriteAllText(temp, Write(), new UTF8Encoding(false));
-            // The file being replaced is kept as .previous, and any older backup is deleted first
-            // because File.Move throws when the target exists.
+            // The file being replaced is kept as .previous, and any older backup is deleted first.
+            // File.Replace moves the new file in with one rename, so the path is never empty.
             if (File.Exists(path))
             {
                 var backup = path + ".previous";
                 if (File.Exists(backup)) File.Delete(backup);
-                File.Move(path, backup);
+                File.Replace(temp, path, backup);
             }
-            File.Move(temp, path);
+            else File.Move(temp, path);
         }
 
         internal static AreaMap Load(string path)

@@ -183,7 +183,8 @@ namespace BraleRex
 
         /// <summary>
         /// Releases the port and, if this assembly was the host, the host key. Clearing hostChecked
-        /// makes this assembly choose again on its next update.
+        /// makes this assembly choose again on its next update, and clearing htmlWorld gives the
+        /// next server its page.
         /// </summary>
         private static void EditorStop()
         {
@@ -192,6 +193,7 @@ namespace BraleRex
                 server.Dispose();
                 server = null;
             }
+            htmlWorld = null;
             if (isHost) try { AppDomain.CurrentDomain.SetData(HostKey, null); } catch { }
             isHost = false;
             hostChecked = false;

@@ -117,7 +117,11 @@ namespace BraleRex {
                 else if (path.StartsWith(route + "options/")) {
                     // Adding 8 skips "options/", so "/<token>/options/foo" gives the layer name
                     // "foo".
-                    string text = Options.Read(path.Substring(route.Length + 8));
+                    string text;
+                    // A reader that throws gets its message sent as an error, so the server
+                    // thread keeps running.
+                    try { text = Options.Read(path.Substring(route.Length + 8)); }
+                    catch (Exception e) { Reply(context, 500, e.Message, "text/plain"); return; }
                     if (text == null) Reply(context, 404, "No options.", "text/plain");
                     else Reply(context, 200, text, "text/plain");
                 }

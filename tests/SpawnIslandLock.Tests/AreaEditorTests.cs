@@ -76,6 +76,11 @@ namespace SpawnIslandLock.Tests
                 Assert.Equal("200 saved", Areas.Text(Areas.Post(host, "options/limit", "item raids|DisableRaids|switch|1\nitem skills|NoSkillGain|switch|0")));
                 Assert.Contains("DisableRaids = True", File.ReadAllText(host.ConfigFile));
                 Assert.Contains("\nitem raids|DisableRaids|switch|1\n", Areas.Text(Areas.Get(host, "options/limit")));
+
+                // A layer whose options reader fails gets an error, and the editor keeps answering.
+                Options.Register("broken", () => { throw new FormatException("Options unreadable."); }, text => null);
+                Assert.Equal("500 Options unreadable.", Areas.Text(Areas.Get(host, "options/broken")));
+                Assert.Equal("200 " + SpawnIsland, Areas.Text(Areas.Get(host, "areas")));
             }
         }
 
