@@ -173,7 +173,12 @@ namespace SpawnIslandLock
 
         private void Clear()
         { vertices = new Vector3[0]; colors = new Color[0]; pending = null; if (mesh) mesh.Clear(); if (curtain) curtain.SetActive(false); }
+        // The mesh, material and texture made in Create are destroyed with the object.
         internal void Destroy()
-        { if (curtain) Object.Destroy(curtain); }
+        {
+            if (!curtain) return;
+            Material material = curtain.GetComponent<MeshRenderer>().sharedMaterial;
+            Object.Destroy(material.mainTexture); Object.Destroy(material); Object.Destroy(mesh); Object.Destroy(curtain);
+        }
     }
 }

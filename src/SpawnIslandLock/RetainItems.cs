@@ -133,7 +133,7 @@ namespace SpawnIslandLock
         /// Polled until it returns true, which happens only after a batch was saved. It sets failed
         /// when the client has not said hello within 30 seconds, or has not said hello after a
         /// request was already sent. It also sets failed when a sent request stays unanswered for
-        /// more than 10 seconds.
+        /// more than 10 seconds. While a return is open, it asks only after the client confirmed it.
         /// </summary>
         internal bool ReadyToSendBack(ZNetPeer peer, float now, out bool failed)
         {
@@ -147,8 +147,9 @@ namespace SpawnIslandLock
             }
             // Trace: the first call, with Token at 0, sends request 1 at time t. Calls up to t+10
             // just wait. After that, with Token still 1, failure is reported instead of asking
-            // again.
-            if (info.Token == 0 || now - info.RequestedAt > 10f)
+            // again. A token with RequestedAt at 0 is an open return, and calls wait for its
+            // confirmation.
+            if (info.Token == 0 || (info.RequestedAt > 0f && now - info.RequestedAt > 10f))
             {
                 if (info.Token != 0)
                 {
@@ -246,6 +247,9 @@ namespace SpawnIslandLock
                 if (!current.IsReady() || current.m_rpc == null) continue;
                 Peer info = Track(current, now);
                 if (!stored || !info.Supported || now < info.ReturnAt) continue;
+                // A request sent less than 10 seconds ago is left to be answered first, so its
+                // items are saved and returned with the rest.
+                if (info.RequestedAt > 0f && now - info.RequestedAt <= 10f) continue;
                 string file = FileFor(current);
                 if (!File.Exists(file)) continue;
                 // Sent again after a while until the client confirms.
@@ -259,7 +263,8 @@ namespace SpawnIslandLock
                     else package.Write(new byte[0]);
                 }
                 // Each send gets a new token, so only the confirmation for the latest package
-                // renames the file. The new token also replaces any open request, so Reset keeps it.
+                // renames the file. The new token also replaces a request left unanswered, so
+                // Reset keeps it.
                 info.Token = nextToken++;
                 info.RequestedAt = 0f;
                 current.m_rpc.Invoke(ReturnRpc, info.Token, package);

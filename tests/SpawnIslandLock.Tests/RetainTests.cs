@@ -138,6 +138,53 @@ namespace SpawnIslandLock.Tests
             }
         }
 
+        [Fact]
+        public void AnOpenRequestIsAnsweredBeforeItemsAreReturnedAndAnOpenReturnIsConfirmedBeforeTheNextRequest()
+        {
+            using (TestHost host = Host())
+            {
+                TestHost.Player player = host.AddPlayer(5, DedicatedServer.Spawn);
+                var requests = new List<int>();
+                var acks = new List<bool>();
+                var returns = new List<int>();
+                player.Client.Register<int>("SpawnIslandLock.RetainRequest", (r, token) => requests.Add(token));
+                player.Client.Register<int, bool>("SpawnIslandLock.RetainAck", (r, token, saved) => acks.Add(saved));
+                player.Client.Register<int, ZPackage>("SpawnIslandLock.RetainReturn", (r, token, items) => returns.Add(token));
+                host.Run(0.5f);
+                player.Client.Invoke("SpawnIslandLock.RetainHello");
+                player.MoveTo(Outside);
+                host.Run(0.5f);
+                player.Client.Invoke("SpawnIslandLock.RetainData", requests[0], new ZPackage(Saved(Item("CopperOre", false))));
+                player.MoveTo(DedicatedServer.Spawn);
+                host.Run(0.5f);
+                player.MoveTo(Outside);
+                host.Run(0.5f);
+
+                // The rule goes off while the second request is open: its answer is still saved.
+                RuleTests.Off("retain");
+                host.Run(0.5f);
+                player.Client.Invoke("SpawnIslandLock.RetainData", requests[1], new ZPackage(Saved(Item("Tin", false))));
+                Assert.Equal(new[] { true, true }, acks);
+                string file = Path.Combine(host.ConfigFolder, "BraleRex", "retained-items", "host5-Player_5.txt");
+                Assert.Equal(2, File.ReadAllLines(file).Length);
+                player.MoveTo(DedicatedServer.Spawn);
+                host.Run(10.5f);
+                Assert.NotEmpty(returns);
+
+                // The rule comes back on before the client confirmed the return: the server waits
+                // for that confirmation, then asks again.
+                Assert.Null(BraleRex.Options.Write("limit", "item retain|retain|switch|1"));
+                player.MoveTo(Outside);
+                host.Run(1f);
+                Assert.NotNull(host.Net.GetPeers().FirstOrDefault(p => p.m_uid == 5));
+                Assert.Equal(2, requests.Count);
+                player.Client.Invoke("SpawnIslandLock.RetainReturned", returns.Last());
+                host.Run(0.5f);
+                Assert.False(File.Exists(file));
+                Assert.Equal(3, requests.Count);
+            }
+        }
+
         private static byte[] Saved(params ItemDrop.ItemData[] items)
         {
             var inventory = new Inventory("Saved", null, 8, 4);
