@@ -388,10 +388,9 @@ namespace BraleRex
                         maps.Mask[index * 4 + 3] = mask.a;
 
                         // Stored at half precision, as the game's height texture holds it.
-                        var i = index;
                         // The value is rounded to a half-precision step, which is 1/64 between 16
                         // and 32, so a height of 30.01 is stored as 30.015625.
-                        maps.Height[i] = Mathf.HalfToFloat(Mathf.FloatToHalf(height));
+                        maps.Height[index] = Mathf.HalfToFloat(Mathf.FloatToHalf(height));
                     }
                 }
                 return maps;
@@ -544,14 +543,14 @@ namespace BraleRex
                         // the wave texture, so waves show most in shallow water.
                         var deepMix = Sat((h - 29f) * -0.071429f);
                         // A mask blue of 0.05 or more selects the Ashlands water colours outright.
-                        var foam = Smooth(mask[2] * 20f);
+                        var ashlands = Smooth(mask[2] * 20f);
                         // v is shifted by at most 0.01 by a sine of u × v, so the 80-fold tiling
                         // is not laid out on straight rows.
                         t["_WaterTex"].Sample(u * 80f, v * 80f + Mathf.Sin(u * v * 4000f) * 0.01f, 80f, water2);
                         var bump = (1f - deepMix) * water2[3];
                         for (var c = 0; c < 4; c++)
                         {
-                            var baseRGB = Mix(Mix(wdeep[c], water[c], shoreToMid), Mix(washd[c], wash[c], shoreToMid), foam);
+                            var baseRGB = Mix(Mix(wdeep[c], water[c], shoreToMid), Mix(washd[c], wash[c], shoreToMid), ashlands);
                             var rgb = Mix(fog[c], back[c], 0.5f) * baseRGB;
                             tmp[c] = Mix(rgb, water2[c], bump);
                         }
@@ -562,9 +561,9 @@ namespace BraleRex
                         BilinearN(maps.Main, size, 3, u, v, m);
                         // A texel whose channels differ by 0.0001 or more becomes grey at its
                         // brightest channel, so the background changes only brightness, not hue.
-                        var uu = Mathf.Max(back[0], Mathf.Max(back[1], back[2]));
-                        var ll = Mathf.Min(back[0], Mathf.Min(back[1], back[2]));
-                        if (uu - ll >= 0.0001f) { back[0] = uu; back[1] = uu; back[2] = uu; }
+                        var highest = Mathf.Max(back[0], Mathf.Max(back[1], back[2]));
+                        var lowest = Mathf.Min(back[0], Mathf.Min(back[1], back[2]));
+                        if (highest - lowest >= 0.0001f) { back[0] = highest; back[1] = highest; back[2] = highest; }
 
                         // Only the red channel of each lavaTex lookup is kept, and water2 is
                         // reused as scratch.
@@ -622,12 +621,12 @@ namespace BraleRex
                         tmp[2] = Mix(tmp[2], flatSunZ * 1.0f * aDim, mask[1]);
                         tmp[3] = Mix(tmp[3], aDim * aDim, mask[1]);
                         t["_CloudTex"].Sample(u * 20f + Mathf.Sin(v * 750f) * 0.01f, v * 20f + Mathf.Cos(u * 300f) * 0.01f, 20f, back);
-                        var aCh = back[3];
-                        var k = mask[1] * aCh;
+                        var aBright = back[3];
+                        var k = mask[1] * aBright;
                         tmp[0] = Mix(tmp[0], flatSunX * 1.2f, k);
                         tmp[1] = Mix(tmp[1], flatSunY * 0.7f, k);
                         tmp[2] = Mix(tmp[2], flatSunZ * 0.7f, k);
-                        tmp[3] = Mix(tmp[3], aCh, k);
+                        tmp[3] = Mix(tmp[3], aBright, k);
                     }
 
                     // Mask red: forest canopy, _ForestTex at 150x.
@@ -681,12 +680,12 @@ namespace BraleRex
             try
             {
                 var watch = Stopwatch.StartNew();
-                var l = new Dictionary<string, Sampler>();
-                var images = new Dictionary<string, float[]>();
+                var samplers = new Dictionary<string, Sampler>();
+                var materialValues = new Dictionary<string, float[]>();
                 // Each loaded texture becomes a Sampler keyed by material property. The colours
-                // and scalars are then looked up in images, which Load receives.
-                foreach (var kv in BundleTextures.Load(inputs.Bundles, inputs.Wanted, inputs.MaterialName, images)) l[kv.Key] = kv.Value.ToSampler();
-                float[] scray;
+                // and scalars are then looked up in materialValues, which Load receives.
+                foreach (var kv in BundleTextures.Load(inputs.Bundles, inputs.Wanted, inputs.MaterialName, materialValues)) samplers[kv.Key] = kv.Value.ToSampler();
+                float[] scalar;
 
                 // Loops over a copy of the keys, because assigning into inputs.Colors while
                 // enumerating its Keys would throw.
@@ -695,22 +694,22 @@ namespace BraleRex
                     float[] values;
                     // A colour must come back as exactly four floats; anything else stops the
                     // render instead of shading with zeros.
-                    if (!images.TryGetValue(name, out values) || values.Length != 4) throw new InvalidDataException("map color " + name + " was not found in the game files");
+                    if (!materialValues.TryGetValue(name, out values) || values.Length != 4) throw new InvalidDataException("map color " + name + " was not found in the game files");
                     inputs.Colors[name] = new Vector4(values[0], values[1], values[2], values[3]);
                 }
-                if (!images.TryGetValue("_normalWidth", out scray) || scray.Length != 1) throw new InvalidDataException("map normal width was not found in the game files");
-                inputs.NormalWidth = scray[0];
-                if (!images.TryGetValue("_normalIntensity", out scray) || scray.Length != 1) throw new InvalidDataException("map normal intensity was not found in the game files");
-                inputs.NormalIntensity = scray[0];
+                if (!materialValues.TryGetValue("_normalWidth", out scalar) || scalar.Length != 1) throw new InvalidDataException("map normal width was not found in the game files");
+                inputs.NormalWidth = scalar[0];
+                if (!materialValues.TryGetValue("_normalIntensity", out scalar) || scalar.Length != 1) throw new InvalidDataException("map normal intensity was not found in the game files");
+                inputs.NormalIntensity = scalar[0];
                 // Shade indexes t without checking, so all eight names are verified here first.
-                foreach (var name in PaintTextures) if (!l.ContainsKey(name)) throw new InvalidDataException("map texture " + name + " was not found in the game files");
+                foreach (var name in PaintTextures) if (!samplers.ContainsKey(name)) throw new InvalidDataException("map texture " + name + " was not found in the game files");
 
                 // Shade reads Colors, NormalWidth and NormalIntensity, so it must come after the
                 // lookups above.
                 var maps = BaseMaps.Generate(inputs);
-                var png = Shade(inputs, l, maps);
+                var png = Shade(inputs, samplers, maps);
                 // One bit per base map texel that lies above the water level, bottom row first.
-                var water = new byte[(maps.Size * maps.Size + 7) / 8];
+                var land = new byte[(maps.Size * maps.Size + 7) / 8];
                 for (var y = 0; y < maps.Size; y++)
                 {
                     for (var x = 0; x < maps.Size; x++)
@@ -722,13 +721,13 @@ namespace BraleRex
                         // least significant end: bit 10 is bit 2 of byte 1. A 2048-square grid
                         // needs 524288 bytes.
                         var bit = (maps.Size - 1 - y) * maps.Size + x;
-                        water[bit >> 3] |= (byte)(1 << (bit & 7));
+                        land[bit >> 3] |= (byte)(1 << (bit & 7));
                     }
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
                 // Cached reports a hit only when both files exist.
                 WriteAtomic(outputPath + ".png", png);
-                WriteAtomic(outputPath + ".land", water);
+                WriteAtomic(outputPath + ".land", land);
 
                 // Set only once both files are in place; finished follows in the finally block.
                 result = outputPath;
