@@ -129,7 +129,7 @@ namespace BraleRex {
                     // MapPath is copied once, so the existence check and the read use the same
                     // value.
                     string basePath = MapPath;
-                    if ((path == route + "map.png" || path == route + "land.bin")) {
+                    if (path == route + "map.png" || path == route + "land.bin") {
                         string file = basePath == null ? null :
                             basePath + (path.EndsWith(".png") ? ".png" : ".land");
                         if (file == null || !File.Exists(file))

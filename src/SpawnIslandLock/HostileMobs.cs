@@ -41,7 +41,7 @@ namespace SpawnIslandLock
             {
                 // Unpacks the key: the high half is x, and the low 32 bits cast back to int
                 // restore a negative y.
-                Vector2s zone = new Vector2s((int)(key >> 32), (int)((ulong)key & 0xffffffff));
+                Vector2s zone = new Vector2s((int)(key >> 32), (int)key);
                 found.Clear(); ZDOMan.instance.FindSectorObjects(zone, default(SimulationDistance), found, null);
                 foreach (ZDO zdo in found)
                 {

@@ -312,9 +312,9 @@ namespace SpawnIslandLock
             // every saved version, and the rule switches are exposed to the editor through
             // optionsText and WriteOptions.
             BraleRex.AreaService.Init("Spawn Island Lock", Logger);
-            BraleRex.AreaService.AddSeed("limit", "Spawn island", new Func<HashSet<long>>(LimitSeed), true);
-            BraleRex.AreaService.RegisterCheck("limit", new Func<HashSet<long>, string>(CheckLimit));
-            BraleRex.Options.Register("limit", new Func<string>(() => optionsText), new Func<string, string>(WriteOptions));
+            BraleRex.AreaService.AddSeed("limit", "Spawn island", LimitSeed, true);
+            BraleRex.AreaService.RegisterCheck("limit", CheckLimit);
+            BraleRex.Options.Register("limit", () => optionsText, WriteOptions);
             areasOn = true;
             // Any change, creation or rename of the config file only raises a flag. The reload
             // itself runs on the main thread inside Update. Renamed needs its own lambda because
@@ -808,7 +808,7 @@ namespace SpawnIslandLock
                             if (missingFeature != null)
                             {
                                 Logger.LogWarning("Client disconnected: this version of Spawn Island Lock is required to " + missingFeature + ".");
-                                peer.m_rpc.Invoke("Error", new object[] { (int)ZNet.ConnectionStatus.ErrorVersion });
+                                peer.m_rpc.Invoke("Error", (int)ZNet.ConnectionStatus.ErrorVersion);
                                 net.Disconnect(peer);
                             }
                         }
@@ -909,7 +909,7 @@ namespace SpawnIslandLock
             }
             if (hints != null)
             {
-                hints.Tick(peers, new Func<ZNetPeer, Vector3?>(CharacterPosition), new Func<int, int, bool>(CellAllowed), originX, originZ, now);
+                hints.Tick(peers, CharacterPosition, CellAllowed, originX, originZ, now);
             }
             // Drops the timers of peers no longer connected, so a reconnecting player starts
             // fresh.
@@ -1377,7 +1377,7 @@ namespace SpawnIslandLock
             }
             crossing.NextCorrection = now + CorrectionInterval;
             // Teleports the player two units above the spawn location.
-            ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "RPC_TeleportPlayer", new object[] { spawn + Vector3.up * 2f, Quaternion.identity, true });
+            ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "RPC_TeleportPlayer", spawn + Vector3.up * 2f, Quaternion.identity, true);
         }
 
         /// <summary>
