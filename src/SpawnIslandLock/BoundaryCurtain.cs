@@ -44,14 +44,14 @@ namespace SpawnIslandLock
             if (!ReferenceEquals(registered, rpc))
             {
                 registered = rpc; greetAt = 0f; answered = false; Clear();
-                rpc.Register<ZPackage>("SpawnIslandLock.BoundaryEdges", Receive);
+                rpc.Register<ZPackage>(BoundaryVisual.EdgesRpc, Receive);
             }
             Player player = Player.m_localPlayer;
             if (!player) return;
             if (!answered && Time.unscaledTime >= greetAt)
             {
                 greetAt = Time.unscaledTime + 15f;
-                rpc.InvokeRoutedRPC("SpawnIslandLock.BoundaryHello");
+                rpc.InvokeRoutedRPC(BoundaryVisual.HelloRpc);
             }
             // Edges are built here rather than in Receive, and only the latest list received
             // between ticks is built.

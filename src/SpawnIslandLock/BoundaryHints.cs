@@ -31,7 +31,7 @@ namespace SpawnIslandLock
                 if (viewers.Contains(peer.m_uid))
                 {
                     ZPackage empty = new ZPackage(); empty.Write(0);
-                    rpc.InvokeRoutedRPC(peer.m_uid, "SpawnIslandLock.BoundaryEdges", empty);
+                    rpc.InvokeRoutedRPC(peer.m_uid, BoundaryVisual.EdgesRpc, empty);
                 }
             // Forgetting per-peer state resets each hash, so the next Tick resends a full edge
             // list to every viewer still known.
@@ -50,7 +50,7 @@ namespace SpawnIslandLock
                 registered = rpc;
                 viewers.Clear();
                 peers.Clear();
-                rpc.Register("SpawnIslandLock.BoundaryHello", (long sender) => viewers.Add(sender));
+                rpc.Register(BoundaryVisual.HelloRpc, (long sender) => viewers.Add(sender));
             }
             HashSet<long> present = new HashSet<long>();
             foreach (ZNetPeer peer in connected)
@@ -69,7 +69,7 @@ namespace SpawnIslandLock
                 // restarted.
                 if (hash == state.LastHash) continue;
                 state.LastHash = hash;
-                rpc.InvokeRoutedRPC(peer.m_uid, "SpawnIslandLock.BoundaryEdges", package);
+                rpc.InvokeRoutedRPC(peer.m_uid, BoundaryVisual.EdgesRpc, package);
             }
             // Viewers and send state of disconnected peers are dropped, so a returning peer must
             // say hello again.
@@ -81,7 +81,7 @@ namespace SpawnIslandLock
         private int Write(ZPackage package, Vector3 at, System.Func<int, int, bool> allowed,
             float originX, float originZ)
         {
-            const float cell = 8f;
+            const float cell = BoundaryVisual.CellSize;
             const float search = 8f;
             // The mask covers every cell within distance plus search of the player's cell, plus
             // one spare ring so the neighbour checks below stay in bounds. For example, distance

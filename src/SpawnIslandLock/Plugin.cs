@@ -1063,8 +1063,8 @@ namespace SpawnIslandLock
             }
             foreach (long cell in area)
             {
-                float x = originX + (int)(cell >> 32) * 8f + 1f;
-                float z = originZ + (int)cell * 8f + 1f;
+                float x = originX + (int)(cell >> 32) * BoundaryVisual.CellSize + 1f;
+                float z = originZ + (int)cell * BoundaryVisual.CellSize + 1f;
                 cells.Add(BraleRex.AreaMap.Key(BraleRex.AreaMap.CellOf(x), BraleRex.AreaMap.CellOf(z)));
             }
             return cells;
@@ -1398,7 +1398,7 @@ namespace SpawnIslandLock
         /// </summary>
         private bool CellAllowed(int cellX, int cellZ)
         {
-            return Contains(new Vector3(originX + cellX * 8f, 0f, originZ + cellZ * 8f));
+            return Contains(new Vector3(originX + cellX * BoundaryVisual.CellSize, 0f, originZ + cellZ * BoundaryVisual.CellSize));
         }
 
         /// <summary>
